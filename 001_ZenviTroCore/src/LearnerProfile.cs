@@ -13,8 +13,8 @@ public sealed record LearnerProfile(string Name = "", string Audio = "hi")
         var cleaned = new string((name ?? string.Empty)
             .Where(c => !char.IsControl(c))
             .ToArray()).Trim();
-        // Truncates after trimming, so a cut name may end in a space.
-        if (cleaned.Length > 40) cleaned = cleaned[..40];
+        // Truncates after trimming, and trims again so a cut name never ends in a space.
+        if (cleaned.Length > 40) cleaned = cleaned[..40].TrimEnd();
 
         // Any audio value besides "en" falls back to "hi".
         return new LearnerProfile(cleaned, audio == "en" ? "en" : "hi");

@@ -186,14 +186,15 @@ sealed class MainForm : Form
                     reply = BuildState();
                     break;
                 case var name when name == ResourceStrings.aB():
-                    profile = LearnerProfile.Clean(
+                    LearnerProfile cleaned = LearnerProfile.Clean(
                         payload.GetProperty(ResourceStrings.ag()).GetString(),
                         payload.GetProperty(ResourceStrings.aH()).GetString());
                     // Clean runs before this check, so a name that becomes empty after cleaning is
-                    // rejected. The profile field has already been assigned by then, but it is not
-                    // saved.
-                    if (profile.Name.Length == 0)
+                    // rejected. The profile field is assigned only after the check, so a rejected
+                    // name never reaches the state.
+                    if (cleaned.Name.Length == 0)
                         throw new InvalidDataException(ResourceStrings.ah());
+                    profile = cleaned;
                     SaveProfile();
                     await InjectBootstrapAsync();
                     reply = profile;
