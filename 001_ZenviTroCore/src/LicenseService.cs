@@ -10,6 +10,8 @@ namespace ZenviTro.Core;
 /// </summary>
 public sealed class LicenseService
 {
+    const string NotConfigured = "Licensing is not configured in this build.";
+
     public LicenseService(
         ReleaseSettings settings,
         ProtectedStore store,
@@ -34,7 +36,7 @@ public sealed class LicenseService
             configured,
             activated ? "ZenviTro is activated on this computer."
             : configured ? "Enter your licence key to unlock ZenviTro."
-            : "Licensing is not configured in this build.");
+            : NotConfigured);
     }
 
     public async Task<AccessStatus> Activate(string key)
@@ -47,7 +49,7 @@ public sealed class LicenseService
 
         if (!settings.IsConfigured)
         {
-            throw new InvalidDataException("Licensing is not configured in this build.");
+            throw new InvalidDataException(NotConfigured);
         }
 
         var reply = await Call(token => client.Activate(key, machine, token));
