@@ -100,13 +100,15 @@ sealed class MainForm : Form
         AccessStatus status = licenseService.Status();
         // The fourth-to-sixth values pass the current profile, the licence status, and a flag that
         // is true while the licence is not activated.
-        return new at<string, string, int, LearnerProfile, AccessStatus, bool>(
-            ResourceStrings.g(),
-            ResourceStrings.d(),
-            2499,
-            profile,
-            status,
-            !status.Activated);
+        return new
+        {
+            Version = ResourceStrings.g(),
+            Name = ResourceStrings.d(),
+            Build = 2499,
+            Profile = profile,
+            Access = status,
+            Locked = !status.Activated,
+        };
     }
     private async Task InjectBootstrapAsync()
     {
@@ -204,13 +206,13 @@ sealed class MainForm : Form
                     break;
                 case var name when name == ResourceStrings.aC():
                     OpenExternal(ResourceStrings.aj());
-                    reply = new ba<bool>(true);
+                    reply = new { Opened = true };
                     break;
                 // The reply is posted before navigating, because the new document replaces the
                 // page that would receive it. This case returns early, so the shared Reply call
                 // below never sends a second response.
                 case var name when name == ResourceStrings.aE():
-                    Reply(requestId, new bb<bool>(true));
+                    Reply(requestId, new { Reloading = true });
                     await NavigateAsync();
                     return;
                 case var name when name == ResourceStrings.ae():
@@ -221,13 +223,13 @@ sealed class MainForm : Form
                     break;
                 case var name when name == ResourceStrings.af():
                     OpenExternal(ResourceStrings.aK());
-                    reply = new ba<bool>(true);
+                    reply = new { Opened = true };
                     break;
                 case var name when name == ResourceStrings.ac():
                     if (!releaseSettings.IsConfigured)
                         throw new InvalidDataException(ResourceStrings.aI());
                     OpenExternal(releaseSettings.CheckoutUrl);
-                    reply = new ba<bool>(true);
+                    reply = new { Opened = true };
                     break;
                 case var name when name == ResourceStrings.aD():
                     reply = await licenseService.Activate(payload.GetProperty(ResourceStrings.ai()).GetString() ?? ResourceStrings.M());
@@ -241,7 +243,7 @@ sealed class MainForm : Form
                         + ResourceStrings.aL() + webView.CoreWebView2.Environment.BrowserVersionString
                         + ResourceStrings.al() + (status.Activated ? ResourceStrings.am() : ResourceStrings.aM())
                         + ResourceStrings.aN() + releaseSettings.IsConfigured);
-                    reply = new bc<string>(ResourceStrings.an());
+                    reply = new { Message = ResourceStrings.an() };
                     break;
                 default:
                     throw new InvalidDataException(ResourceStrings.aO());
@@ -254,7 +256,7 @@ sealed class MainForm : Form
             // exception is reduced to a fixed string so internal details stay inside the process.
             string message = ex is InvalidDataException ? ex.Message : ResourceStrings.ao();
             if (requestId >= 0)
-                webView.CoreWebView2.PostWebMessageAsJson(JsonSerializer.Serialize(new bd<string, long, string>(ResourceStrings.L(), requestId, message), JsonOptions));
+                webView.CoreWebView2.PostWebMessageAsJson(JsonSerializer.Serialize(new { Type = ResourceStrings.L(), Id = requestId, Error = message }, JsonOptions));
         }
         finally
         {
@@ -264,7 +266,7 @@ sealed class MainForm : Form
     }
     private void Reply(long requestId, object result)
         => webView.CoreWebView2.PostWebMessageAsJson(
-            JsonSerializer.Serialize(new be<string, long, object>(ResourceStrings.L(), requestId, result), JsonOptions));
+            JsonSerializer.Serialize(new { Type = ResourceStrings.L(), Id = requestId, Result = result }, JsonOptions));
     private LearnerProfile LoadProfile()
     {
         try
@@ -303,9 +305,9 @@ sealed class MainForm : Form
         };
         // A cancelled dialog still returns a success-shaped result, not an error.
         if (dialog.ShowDialog(this) != DialogResult.OK)
-            return new bf<bool>(true);
+            return new { Cancelled = true };
         File.WriteAllText(dialog.FileName, backup!, new UTF8Encoding(false));
-        return new bg<bool>(true);
+        return new { Saved = true };
     }
     private object ImportProgress()
     {
@@ -315,7 +317,7 @@ sealed class MainForm : Form
             Filter = ResourceStrings.O(),
             CheckFileExists = true,
         };
-        if (dialog.ShowDialog(this) != DialogResult.OK) return new bf<bool>(true);
+        if (dialog.ShowDialog(this) != DialogResult.OK) return new { Cancelled = true };
         FileInfo file = new(dialog.FileName);
         // Imports over 8 MiB are refused before the file is read into memory.
         if (file.Length > 8L * 1024 * 1024)
@@ -323,8 +325,8 @@ sealed class MainForm : Form
         string backup = ProgressBackup.Validate(File.ReadAllText(dialog.FileName))!;
         // The user must confirm before the validated backup is returned to the page.
         if (MessageBox.Show(this, ResourceStrings.r(), ResourceStrings.S(), MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes)
-            return new bf<bool>(true);
-        return new bh<string>(backup);
+            return new { Cancelled = true };
+        return new { Backup = backup };
     }
     private static void OpenExternal(string url)
     {
