@@ -1,4 +1,3 @@
-#nullable disable
 namespace App.Embedded
 {
   /// <summary>
@@ -6,13 +5,13 @@ namespace App.Embedded
   /// </summary>
   internal static class Startup
   {
-    [global::System.STAThread]
+    [STAThread]
     public static void Main()
     {
-      global::System.Windows.Forms.Application.EnableVisualStyles();
-      global::System.Windows.Forms.Application.SetCompatibleTextRenderingDefault(false);
-      global::System.Windows.Forms.Application.SetHighDpiMode(global::System.Windows.Forms.HighDpiMode.SystemAware);
-      global::System.Windows.Forms.Application.Run(new MainForm());
+      Application.EnableVisualStyles();
+      Application.SetCompatibleTextRenderingDefault(false);
+      Application.SetHighDpiMode(HighDpiMode.SystemAware);
+      Application.Run(new MainForm());
     }
   }
 }
