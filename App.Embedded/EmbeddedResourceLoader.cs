@@ -15,19 +15,18 @@ namespace App.Embedded
 
     public byte[] Load(string resourceKey)
     {
-      EmbeddedResourceLoader.ResourceMatcher matcher = new EmbeddedResourceLoader.ResourceMatcher();
+      ResourceMatcher matcher = new ResourceMatcher();
       matcher.ResourceKey = resourceKey;
-      string str = matcher.ResourceKey;
       // Only the two allowed keys get past this check, so the cache never holds more than two
       // entries.
-      if (!(str == ar.ResourceStrings.A() ? true : str == ar.ResourceStrings.a()))
+      if (matcher.ResourceKey != ar.ResourceStrings.A() && matcher.ResourceKey != ar.ResourceStrings.a())
         throw new InvalidDataException();
       byte[] cached;
       if (this.cache.TryGetValue(matcher.ResourceKey, out cached))
         return cached;
       Assembly executingAssembly = Assembly.GetExecutingAssembly();
       // Single throws unless exactly one resource name ends with the wrapped key.
-      string resourceName = executingAssembly.GetManifestResourceNames().Single<string>(new Func<string, bool>(matcher.Matches));
+      string resourceName = executingAssembly.GetManifestResourceNames().Single(matcher.Matches);
       Stream manifestResourceStream = executingAssembly.GetManifestResourceStream(resourceName);
       if (manifestResourceStream == null)
         throw new InvalidDataException(ar.ResourceStrings.B());
@@ -38,7 +37,7 @@ namespace App.Embedded
         {
           manifestResourceStream.CopyTo(destination);
           byte[] data = destination.ToArray();
-          byte[] decoded = EmbeddedResourceLoader.DecryptAndDecompress(matcher.ResourceKey, data);
+          byte[] decoded = DecryptAndDecompress(matcher.ResourceKey, data);
           // Add runs only after decoding succeeds, so a failed load caches nothing and is retried
           // on the next call.
           this.cache.Add(matcher.ResourceKey, decoded);
@@ -71,7 +70,7 @@ namespace App.Embedded
       try
       {
         using (AesGcm aesGcm = new AesGcm(key, 16))
-          aesGcm.Decrypt(data.AsSpan<byte>(0, 12), data.AsSpan<byte>(28), data.AsSpan<byte>(12, 16), plaintext);
+          aesGcm.Decrypt(data.AsSpan(0, 12), data.AsSpan(28), data.AsSpan(12, 16), plaintext);
       }
       finally
       {
