@@ -179,8 +179,7 @@ sealed class MainForm : Form
             string? kind = root.GetProperty(ResourceStrings.z()).GetString();
             // A missing payload leaves the default JsonElement. Any kind that reads a property
             // from it then throws, and the catch block reports the generic error message.
-            _ = root.TryGetProperty(ResourceStrings.aA(), out JsonElement payloadProperty);
-            JsonElement payload = payloadProperty;
+            root.TryGetProperty(ResourceStrings.aA(), out JsonElement payload);
             object reply;
             switch (kind)
             {
